@@ -64,7 +64,7 @@ public sealed class Plugin : BasePlugin
         {
             // PatchAll can skip patches whose target was not found, so the key ones are checked
             // separately afterwards.
-            _ = harmony.PatchAll(typeof(Plugin).Assembly);
+            harmony.PatchAll(typeof(Plugin).Assembly);
             RequirePatch(harmony, typeof(GameStateManager), nameof(GameStateManager.DoChangeState));
             RequirePatch(harmony, typeof(GS_AfterLevel), nameof(GS_AfterLevel.CleanupAfterExpedition));
             RequirePatch(harmony, typeof(Player.PlayerSync), nameof(Player.PlayerSync.IncomingLocomotion));
