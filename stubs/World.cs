@@ -73,11 +73,13 @@ namespace Stubs
             }
         }
 
+        /// <summary>Holds the key that long, then lets go for one frame.</summary>
         public static void Key(KeyCode key, float seconds = 0f)
         {
             Input.SetKey(key, true);
             Wait(seconds, true);
             Input.SetKey(key, false);
+            Frame(FrameSeconds);
         }
 
         public static void Hover(float seconds)
