@@ -81,6 +81,7 @@ namespace LevelGeneration
     public enum eReactorStatus
     {
         Inactive_Idle,
+        Startup_intro,
         Startup_intense,
         Startup_waitForVerify,
         Startup_complete,

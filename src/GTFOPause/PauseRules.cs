@@ -44,6 +44,7 @@ namespace GTFOPause
         {
             // All other focus states, including the menu and FPS, allow the hotkey.
             return !(state == eFocusState.Popup
+                     || state == eFocusState.PopupMessage
                      || state == eFocusState.Loading
                      || state == eFocusState.StartUp
                      || state == eFocusState.CharacterSelect);

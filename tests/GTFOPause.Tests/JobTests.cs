@@ -228,6 +228,14 @@ namespace GTFOPause.Tests
             Assert.False(PauseState.IsPaused);
             Recv(2, "State", "Paused=1", "By=2", "Seq=103");
             Assert.True(PauseState.IsPaused);
+
+            // Bob restarts the game and hosts again: his Seq counts from zero.
+            GameStateManager.DoChangeState(eGameStateName.Lobby);
+            World.Wait(0.1f);
+            EnterLevel();
+            World.Wait(0.1f);
+            Recv(2, "State", "Paused=1", "By=2", "Seq=1");
+            Assert.True(PauseState.IsPaused);
         }
 
         [Fact]

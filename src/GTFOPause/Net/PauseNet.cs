@@ -382,6 +382,10 @@ namespace GTFOPause.Net
                 // No state packet has arrived from the new host yet, so the mod is assumed missing
                 // until one does.
                 s_hostHasMod = false;
+                // A new host, or the same one after a restart, counts Seq from zero again.
+                s_lastSender = 0;
+                s_lastSeq = 0;
+                s_dismissedSeq = null;
                 var hello = new pHello { Protocol = Protocol };
                 NetworkAPI.InvokeEvent(HelloEvent, hello, SNet.Master, SNet_ChannelType.GameOrderCritical);
             }

@@ -856,7 +856,7 @@ internal static partial class PauseCoordinator
         {
             case eReactorStatus.Startup_intense:
             case eReactorStatus.Startup_waitForVerify:
-            case eReactorStatus.Startup_complete:
+            case eReactorStatus.Startup_intro:
             case eReactorStatus.Shutdown_intro:
             case eReactorStatus.Shutdown_waitForVerify:
             case eReactorStatus.Shutdown_puzzleChaos:
