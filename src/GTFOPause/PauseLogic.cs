@@ -122,7 +122,7 @@ namespace GTFOPause
         {
             int humans = PauseRules.HumanCount();
             // Lookup 0 stands for "no host", so losing the host also counts as a change.
-            ulong master = unchecked((ulong)(SNet.HasMaster && SNet.Master != null ? SNet.Master.Lookup : 0));
+            ulong master = SNet.HasMaster && SNet.Master != null ? SNet.Master.Lookup : 0;
 
             // The snapshot is updated even while not paused, so changes made before a pause don't
             // trigger a resume later.
