@@ -879,15 +879,15 @@ internal static partial class PauseCoordinator
 
         // While paused, the pause-edge reactor, player and clock state is put
         // back for the capture and the frozen values are reapplied afterwards.
-        var hasPauseedStateSnapshot =
-            Session.TryGetSnapshot(out var pauseedSnapshot);
+        var hasPausedStateSnapshot =
+            Session.TryGetSnapshot(out var pausedSnapshot);
 
         try
         {
             // The capture must record the pre-pause reactor flags, player controls and clock, not
             // the frozen values, so clients resync to a playable state.
-            if (hasPauseedStateSnapshot)
-                TemporarilyRestorePauseEdgeStateForCapture(pauseedSnapshot);
+            if (hasPausedStateSnapshot)
+                TemporarilyRestorePauseEdgeStateForCapture(pausedSnapshot);
 
             if (!SNet.IsMaster || SNet.Capture == null)
                 return;
@@ -909,8 +909,8 @@ internal static partial class PauseCoordinator
             // Runs in finally so the frozen state is reapplied even when the capture throws or
             // returns early; skipped when no session is active, as on the resume path after
             // TryEnd.
-            if (hasPauseedStateSnapshot)
-                ReapplyPausedState(pauseedSnapshot);
+            if (hasPausedStateSnapshot)
+                ReapplyPausedState(pausedSnapshot);
         }
     }
 
