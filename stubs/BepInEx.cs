@@ -228,8 +228,8 @@ namespace Il2CppInterop.Runtime.Injection
     {
         private static readonly HashSet<Type> s_registered = [];
 
-        /// <summary>Records the type; true when it was not registered before.</summary>
-        public static bool RegisterTypeInIl2Cpp<T>() => s_registered.Add(typeof(T));
+        /// <summary>Records the type; registering it again changes nothing.</summary>
+        public static void RegisterTypeInIl2Cpp<T>() => s_registered.Add(typeof(T));
     }
 }
 

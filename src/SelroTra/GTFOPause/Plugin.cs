@@ -58,7 +58,7 @@ public sealed class Plugin : BasePlugin
                     PauseInputGate.MaximumHoldSeconds)));
 
         // The MonoBehaviour must be registered with IL2CPP before AddComponent can create it.
-        _ = ClassInjector.RegisterTypeInIl2Cpp<PauseRuntime>();
+        ClassInjector.RegisterTypeInIl2Cpp<PauseRuntime>();
         var harmony = new HarmonyX(PluginInfo.Guid);
         try
         {
